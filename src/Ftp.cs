@@ -1064,10 +1064,8 @@ namespace GallaVio.Net
 					if(!bResult)
 					{
 						int iLastError = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-						if(DescribeStatus(iLastError))
-						{
-							throw new System.Exception(m_sLastError);
-						}
+						DescribeStatus(iLastError);
+						throw new System.Exception(m_sLastError);
 					}
 					else
 					{
@@ -3405,8 +3403,7 @@ namespace GallaVio.Net
 
 			// A zero error code is mapped to 12003 so that success paths still pull the server's
 			// text reply through InternetGetLastResponseInfoA and raise it as ServerResponse
-			// events. Only the connection-drop cases return true, and callers throw only when this
-			// returns true.
+			// events. Only the connection-drop cases return true.
 			if(lastError == 0)
 				lastError = (int)12003;
 
