@@ -2223,15 +2223,14 @@ namespace GallaVio.Net
 				}
 			}
 
-			// The timestamp is looked up again using the original remoteFile, which may include
-			// the directory part. Any failure here is ignored, so the download still counts as
-			// successful.
+			// The timestamp is looked up again in the remote directory set above. Any failure
+			// here is ignored, so the download still counts as successful.
 			if(m_bAdjustLocalFileTimes)
 			{
 				// adjust the timestamp of the local file to match the file on the server
 				try
 				{
-					File.SetLastWriteTime(sLocalFile, GetWin32FileDateTime(GetWin32Data(remoteFile)));
+					File.SetLastWriteTime(sLocalFile, GetWin32FileDateTime(GetWin32Data(sRemoteFile)));
 				}
 				catch
 				{

@@ -463,6 +463,7 @@ namespace GallaVio.Net
 				stream = new MemoryStream();
 				stream.SetLength(0);
 				this.request.ftp.GetFile(ResponseUri.AbsolutePath, stream);
+				stream.Position = 0;
 			}
 		}
 

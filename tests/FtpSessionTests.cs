@@ -8,20 +8,27 @@ using System.Net.Sockets;
 using GallaVio.Net;
 using Xunit;
 
-public class FtpSessionTests : IClassFixture<FtpServer>
+public class FtpSessionTests : IClassFixture<FtpServer>, IDisposable
 {
 	readonly FtpServer server;
 	readonly List<string> responses = new List<string>();
 	readonly List<Ftp.ConnectionStatus> states = new List<Ftp.ConnectionStatus>();
+	readonly List<Ftp> sessions = new List<Ftp>();
 
 	public FtpSessionTests(FtpServer server)
 	{
 		this.server = server;
 	}
 
+	public void Dispose()
+	{
+		sessions.ForEach(f => f.Dispose());
+	}
+
 	Ftp Connect(bool passive = false)
 	{
 		Ftp ftp = new Ftp();
+		sessions.Add(ftp);
 		ftp.ServerResponse += (s, e) => responses.Add(e.Message);
 		ftp.ConnectionState += (s, e) => states.Add(e.State);
 		ftp.Connect("127.0.0.1", FtpServer.User, FtpServer.Password, server.Port, passive);
@@ -46,6 +53,7 @@ public class FtpSessionTests : IClassFixture<FtpServer>
 	public void Connect_ThroughPropertiesAndConstructor_Passive()
 	{
 		Ftp ftp = new Ftp();
+		sessions.Add(ftp);
 		ftp.Server = "127.0.0.1";
 		ftp.Port = server.Port;
 		ftp.Username = FtpServer.User;
@@ -58,7 +66,7 @@ public class FtpSessionTests : IClassFixture<FtpServer>
 		Assert.DoesNotContain(responses, r => r.StartsWith("Connecting"));
 		ftp.Port = 21;
 		Assert.False(ftp.IsConnected);
-		ftp = new Ftp("127.0.0.1", FtpServer.User, FtpServer.Password, server.Port, true);
+		sessions.Add(ftp = new Ftp("127.0.0.1", FtpServer.User, FtpServer.Password, server.Port, true));
 		Assert.True(ftp.Passive && ftp.IsConnected);
 		ftp.Disconnect();
 	}
