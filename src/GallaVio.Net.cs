@@ -435,8 +435,9 @@ namespace GallaVio.Net
 			{
 				// An empty upload stream connects but transfers nothing, and its response carries
 				// no stream.
-				if(upStream.Length > 0)
-					ftp.PutFile(upStream, uri.AbsolutePath);
+				// The caller closes the request stream before GetResponse; ToArray still reads it.
+				if(upStream.ToArray().Length > 0)
+					ftp.PutFile(new MemoryStream(upStream.ToArray()), uri.AbsolutePath);
 				return new FtpWebResponse(this, false);
 			}
 			else

@@ -171,7 +171,8 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 
 		request = WebRequest.Create(path + "web.bin");
 		request.Credentials = new NetworkCredential(FtpServer.User, FtpServer.Password);
-		request.GetRequestStream().Write(data, 0, data.Length);
+		using(Stream upload = request.GetRequestStream())
+			upload.Write(data, 0, data.Length);
 		request.GetResponse().Close();
 		Assert.Equal(data, File.ReadAllBytes(Path.Combine(remote, "web.bin")));
 	}

@@ -121,6 +121,10 @@ public class LocalTests
 			Assert.Equal("some text to download", File.ReadAllText(Path.Combine(dir, "page.txt")));
 			Assert.Equal(21, progress);
 			Assert.True(complete);
+			ftp.TransferProgress += (s, e) => e.Cancel = true;
+			ftp.TransferCancelling += (s, e) => complete = false;
+			ftp.GetFileHttp("http://127.0.0.1:" + http.Port + "/page.txt", dir, "cancelled.txt");
+			Assert.False(complete || File.Exists(Path.Combine(dir, "cancelled.txt")));
 			Exception e2 = Assert.Throws<Exception>(() => ftp.GetFileHttp(""));
 			Assert.Equal("No url specified to download from", e2.Message);
 		}
