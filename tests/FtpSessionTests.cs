@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Threading;
 using GallaVio.Net;
 using Xunit;
 
@@ -92,6 +93,36 @@ public class FtpSessionTests : IClassFixture<FtpServer>, IDisposable
 		Assert.False(ftp.IsConnected);
 		silent.Stop();
 		Assert.Throws<ArgumentException>(() => ftp.ConnectTimeOutMS = -2);
+	}
+
+	[Fact]
+	public void ServerClosingTheSession_RaisesConnectionDropped()
+	{
+		TcpListener fake = new TcpListener(IPAddress.Loopback, 0);
+		fake.Start();
+		new Thread(() =>
+		{
+			using(TcpClient client = fake.AcceptTcpClient())
+			{
+				StreamReader reader = new StreamReader(client.GetStream());
+				StreamWriter writer = new StreamWriter(client.GetStream());
+				writer.AutoFlush = true;
+				writer.Write("220 ready\r\n");
+				foreach(string reply in new[] { "331 password", "230 in", "257 \"/\"", "421 closing" })
+				{
+					reader.ReadLine();
+					writer.Write(reply + "\r\n");
+				}
+			}
+		}).Start();
+		Ftp ftp = new Ftp();
+		ftp.ConnectionState += (s, e) => states.Add(e.State);
+		ftp.Connect("127.0.0.1", "u", "p", ((IPEndPoint)fake.LocalEndpoint).Port);
+		Exception error = Assert.Throws<Exception>(() => ftp.MkDir("x"));
+		Assert.Equal("12111 - The connection with the server has been dropped.", error.Message);
+		Assert.False(ftp.IsConnected);
+		Assert.Equal(Ftp.ConnectionStatus.ConnectionDropped, states.Last());
+		fake.Stop();
 	}
 
 	[Fact]
