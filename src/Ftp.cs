@@ -3052,12 +3052,10 @@ namespace GallaVio.Net
 		[Description("Returns the difference (in minutes) between the client and server.")]
 		public int GetServerTimeDifference()
 		{
-			// The temp file is created before the connection check, so an unconnected call leaves
-			// that empty file behind.
-			string localFile = Path.GetTempFileName();
-
 			if(!m_bConnected)
 				return 0;
+
+			string localFile = Path.GetTempFileName();
 
 			StreamWriter w = new StreamWriter(localFile, true);
 			w.WriteLine("This is a temp file was uploaded by the GallaVio Ftp.NET component v" + this.Version + "\r\nThe file is used to compute the time difference between this server and a client PC and should be deleted within seconds.\r\nThe user who uploaded it was " + this.m_sUserID + " at " + DateTime.Now.ToLongTimeString() + " (client time).");
@@ -3633,9 +3631,9 @@ namespace GallaVio.Net
 					// Unknown Error
 				default:
 					StringBuilder sb = new StringBuilder(256);
-					// The system message is looked up for the thread's current last error rather
-					// than for lastError. An empty result falls back to a fixed text.
-					FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, Marshal.GetLastWin32Error(), 0, sb, sb.Capacity, IntPtr.Zero);
+					// The system message is looked up for lastError. An empty result falls back to a
+					// fixed text.
+					FormatMessage(FORMAT_MESSAGE_FROM_SYSTEM, IntPtr.Zero, lastError, 0, sb, sb.Capacity, IntPtr.Zero);
 					m_sLastError = sb.ToString();
 					if(sb.Length == 0)
 					{

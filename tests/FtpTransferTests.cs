@@ -151,8 +151,12 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 		Assert.Equal(10000, ftp.GetFileSize("sub/big.bin"));
 		Exception e = Assert.Throws<Exception>(() => ftp.GetFileSize("missing.bin"));
 		Assert.Equal("18 - There are no more files. getting file data for 'missing.bin'", e.Message);
+		int tempFiles = Directory.GetFiles(Path.GetTempPath()).Length;
 		Assert.Equal(0, ftp.GetServerTimeDifference());
 		Assert.False(File.Exists(Path.Combine(remote, "timediff.txt")));
+		ftp.Disconnect();
+		Assert.Equal(0, ftp.GetServerTimeDifference());
+		Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath()).Length);
 	}
 
 	[Fact]
