@@ -157,6 +157,19 @@ static int reply_result(int code)
 	return ok(1);
 }
 
+/* open_data's failure: -1, with errno set to the WinInet code. */
+static int data_failed(int error)
+{
+	errno = error;
+	return -1;
+}
+
+/* open_data's failure on a refused reply (or a closed connection, code -1). */
+static int refused(int code)
+{
+	return data_failed(code < 0 ? ERROR_FTP_DROPPED : ERROR_INTERNET_EXTENDED_ERROR);
+}
+
 static int connect_to(struct sockaddr_in *address)
 {
 	int s = socket(AF_INET, SOCK_STREAM, 0);
@@ -183,13 +196,13 @@ static int open_data(handle *c, const char *format, const char *arg)
 		char *p = strchr(last_response, '(');
 		if(code < 0 || code >= 400 || p == 0
 			|| sscanf(p, "(%u,%u,%u,%u,%u,%u)", &h1, &h2, &h3, &h4, &p1, &p2) != 6)
-			return reply_result(code < 0 || code >= 400 ? code : 500) - 1;
+			return refused(code);
 		memset(&address, 0, sizeof(address));
 		address.sin_family = AF_INET;
 		address.sin_addr.s_addr = htonl(h1 << 24 | h2 << 16 | h3 << 8 | h4);
 		address.sin_port = htons(p1 << 8 | p2);
 		if((s = connect_to(&address)) < 0)
-			return fail(ERROR_INTERNET_CANNOT_CONNECT) - 1;
+			return data_failed(ERROR_INTERNET_CANNOT_CONNECT);
 	}
 	else
 	{
@@ -203,7 +216,7 @@ static int open_data(handle *c, const char *format, const char *arg)
 		{
 			if(listener >= 0)
 				close(listener);
-			return fail(ERROR_INTERNET_CANNOT_CONNECT) - 1;
+			return data_failed(ERROR_INTERNET_CANNOT_CONNECT);
 		}
 		uint32_t ip = ntohl(address.sin_addr.s_addr);
 		unsigned p = ntohs(address.sin_port);
@@ -213,7 +226,7 @@ static int open_data(handle *c, const char *format, const char *arg)
 		if(code < 0 || code >= 400)
 		{
 			close(listener);
-			return reply_result(code) - 1;
+			return refused(code);
 		}
 	}
 
@@ -224,14 +237,14 @@ static int open_data(handle *c, const char *format, const char *arg)
 			close(s);
 		if(listener >= 0)
 			close(listener);
-		return reply_result(code) - 1;
+		return refused(code);
 	}
 	if(listener >= 0)
 	{
 		s = accept(listener, 0, 0);
 		close(listener);
 		if(s < 0)
-			return fail(ERROR_INTERNET_CANNOT_CONNECT) - 1;
+			return data_failed(ERROR_INTERNET_CANNOT_CONNECT);
 	}
 	return s;
 }
@@ -400,15 +413,15 @@ int InternetConnectA(int session, const char *server, int port, const char *user
 
 int InternetCloseHandle(int h)
 {
-	handle *x = (h >= 1 && h <= MAX_HANDLES) ? &handles[h - 1] : 0;
+	handle *x = (h >= 1 && h <= MAX_HANDLES) ? &handles[h - 1] : 0, *c;
 	int result = 1;
 
 	if(x == 0 || x->kind == FREE)
 		return fail(ERROR_INVALID_HANDLE);
 	if(x->kind == CONNECTION)
 		close(x->ctrl);
-	else if(x->kind == FILE_HANDLE && get(x->conn, CONNECTION))
-		result = close_data(get(x->conn, CONNECTION), x->data);
+	else if(x->kind == FILE_HANDLE && (c = get(x->conn, CONNECTION)) != 0)
+		result = close_data(c, x->data);
 	else if(x->kind == FILE_HANDLE)
 		close(x->data);
 	else if(x->kind == FIND)
@@ -661,7 +674,9 @@ int FtpPutFileA(int h, const char *local, const char *remote, int flags, int con
 	while(sent && (n = fread(buffer, 1, sizeof(buffer), in)) > 0)
 		sent = send_all(s, buffer, n);
 	fclose(in);
-	return close_data(c, s) && sent ? ok(1) : fail(sent ? errno : ERROR_FTP_DROPPED);
+	if(!close_data(c, s))
+		return 0;
+	return sent ? ok(1) : fail(ERROR_FTP_DROPPED);
 }
 
 int InternetGetConnectedState(int *flags, int reserved)

@@ -26,13 +26,13 @@ public class FtpSessionTests : IClassFixture<FtpServer>, IDisposable
 		sessions.ForEach(f => f.Dispose());
 	}
 
-	Ftp Connect(bool passive = false)
+	Ftp Connect()
 	{
 		Ftp ftp = new Ftp();
 		sessions.Add(ftp);
 		ftp.ServerResponse += (s, e) => responses.Add(e.Message);
 		ftp.ConnectionState += (s, e) => states.Add(e.State);
-		ftp.Connect("127.0.0.1", FtpServer.User, FtpServer.Password, server.Port, passive);
+		ftp.Connect("127.0.0.1", FtpServer.User, FtpServer.Password, server.Port);
 		return ftp;
 	}
 

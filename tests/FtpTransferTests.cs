@@ -162,22 +162,29 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 	[Fact]
 	public void WebRequest_DownloadsAndUploads()
 	{
-		string prefix = "ftp://127.0.0.1:" + server.Port + "/";
-		WebRequest.RegisterPrefix(prefix, new FtpWebRequestCreator());
-		string path = prefix + Path.GetFileName(local) + "/";
-		WebRequest request = WebRequest.Create(path + "big.bin");
-		request.Credentials = new NetworkCredential(FtpServer.User, FtpServer.Password);
-		request.Timeout = 5000;
-		MemoryStream received = new MemoryStream();
-		using(WebResponse response = request.GetResponse())
-			response.GetResponseStream().CopyTo(received);
-		Assert.Equal(data, received.ToArray());
+		// FtpWebRequest leaves its sessions to Ftp's finalizer, and pyftpdlib 1.5.7 can lose
+		// another session's socket when an active-mode session closes late: so these sessions
+		// get a server of their own, stopped at the end.
+		using(FtpServer own = new FtpServer())
+		{
+			File.WriteAllBytes(Path.Combine(own.Root, "big.bin"), data);
+			string prefix = "ftp://127.0.0.1:" + own.Port + "/";
+			WebRequest.RegisterPrefix(prefix, new FtpWebRequestCreator());
+			WebRequest download = WebRequest.Create(prefix + "big.bin");
+			download.Credentials = new NetworkCredential(FtpServer.User, FtpServer.Password);
+			download.Timeout = 5000;
+			MemoryStream received = new MemoryStream();
+			using(WebResponse response = download.GetResponse())
+				response.GetResponseStream().CopyTo(received);
+			Assert.Equal(data, received.ToArray());
 
-		request = WebRequest.Create(path + "web.bin");
-		request.Credentials = new NetworkCredential(FtpServer.User, FtpServer.Password);
-		using(Stream upload = request.GetRequestStream())
-			upload.Write(data, 0, data.Length);
-		request.GetResponse().Close();
-		Assert.Equal(data, File.ReadAllBytes(Path.Combine(remote, "web.bin")));
+			WebRequest request = WebRequest.Create(prefix + "web.bin");
+			request.Credentials = new NetworkCredential(FtpServer.User, FtpServer.Password);
+			using(Stream upload = request.GetRequestStream())
+				upload.Write(data, 0, data.Length);
+			request.GetResponse().Close();
+			Assert.Equal(data, File.ReadAllBytes(Path.Combine(own.Root, "web.bin")));
+			GC.KeepAlive(download);
+		}
 	}
 }

@@ -29,7 +29,6 @@ public abstract class LocalServer : IDisposable
 		info.RedirectStandardError = true;
 		info.RedirectStandardOutput = true;
 		process = Process.Start(info);
-		process.ErrorDataReceived += (s, e) => { };
 		process.BeginErrorReadLine();
 		process.BeginOutputReadLine();
 		for(int i = 0; ; i++)
