@@ -3073,7 +3073,7 @@ namespace GallaVio.Net
 
 				TimeSpan ts = dtClient.Subtract(dtServer);
 
-				return ts.Minutes;
+				return (int)ts.TotalMinutes;
 			}
 			else
 			{

@@ -152,10 +152,17 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 		Exception e = Assert.Throws<Exception>(() => ftp.GetFileSize("missing.bin"));
 		Assert.Equal("18 - There are no more files. getting file data for 'missing.bin'", e.Message);
 		int tempFiles = Directory.GetFiles(Path.GetTempPath()).Length;
-		Assert.Equal(0, ftp.GetServerTimeDifference());
-		Assert.False(File.Exists(Path.Combine(remote, "timediff.txt")));
-		ftp.Disconnect();
-		Assert.Equal(0, ftp.GetServerTimeDifference());
+		using(FtpServer india = new FtpServer("IST-5:30"))
+		using(Ftp other = new Ftp())
+		{
+			other.Connect("127.0.0.1", FtpServer.User, FtpServer.Password, india.Port);
+			// LIST times have no seconds, so the answer lies within a minute of the zones' difference
+			int expected = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes - 330;
+			Assert.InRange(other.GetServerTimeDifference(), expected - 1, expected + 1);
+			Assert.False(File.Exists(Path.Combine(india.Root, "timediff.txt")));
+			other.Disconnect();
+			Assert.Equal(0, other.GetServerTimeDifference());
+		}
 		Assert.Equal(tempFiles, Directory.GetFiles(Path.GetTempPath()).Length);
 	}
 

@@ -48,7 +48,12 @@ public abstract class LocalServer : IDisposable
 public class FtpServer : LocalServer
 {
 	public const string User = "user", Password = "secret";
-	public FtpServer() : base("-m pyftpdlib -i 127.0.0.1 -p {0} -d {1} -u " + User + " -P " + Password + " -w") {}
+	const string Options = " -i 127.0.0.1 -p {0} -d {1} -u " + User + " -P " + Password + " -w";
+	public FtpServer() : base("-m pyftpdlib" + Options) {}
+
+	/// <summary>A server that lists local times of the given POSIX zone instead of UTC.</summary>
+	internal FtpServer(string zone) : base("-c \"import os, time, runpy, pyftpdlib.handlers as h; os.environ['TZ'] = '" + zone
+		+ "'; time.tzset(); h.FTPHandler.use_gmt_times = False; runpy.run_module('pyftpdlib', run_name='__main__')\"" + Options) {}
 }
 
 public class HttpServer : LocalServer
