@@ -436,8 +436,9 @@ namespace GallaVio.Net
 				// An empty upload stream connects but transfers nothing, and its response carries
 				// no stream.
 				// The caller closes the request stream before GetResponse; ToArray still reads it.
-				if(upStream.ToArray().Length > 0)
-					ftp.PutFile(new MemoryStream(upStream.ToArray()), uri.AbsolutePath);
+				byte[] upload = upStream.ToArray();
+				if(upload.Length > 0)
+					ftp.PutFile(new MemoryStream(upload), uri.AbsolutePath);
 				return new FtpWebResponse(this, false);
 			}
 			else

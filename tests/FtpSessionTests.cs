@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using GallaVio.Net;
@@ -175,14 +174,5 @@ public class FtpSessionTests : IClassFixture<FtpServer>, IDisposable
 		Assert.Contains(responses, r => r.StartsWith("200 "));
 		Assert.Throws<Exception>(() => ftp.SendCommand("BOGUS"));
 		ftp.Disconnect();
-	}
-
-	[Fact]
-	public void InternetConnected_AnswersFromTheInterfaces()
-	{
-		bool expected = NetworkInterface.GetAllNetworkInterfaces().Any(n =>
-			n.NetworkInterfaceType != NetworkInterfaceType.Loopback
-			&& n.GetIPProperties().UnicastAddresses.Count > 0);
-		Assert.Equal(expected, new NetUtils().InternetConnected());
 	}
 }

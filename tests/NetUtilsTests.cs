@@ -1,5 +1,7 @@
 using System;
+using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using GallaVio.Net;
 using Xunit;
 
@@ -19,5 +21,14 @@ public class NetUtilsTests
 	public void Ping_Loopback_ReturnsElapsedTime()
 	{
 		Assert.True(new NetUtils().Ping("127.0.0.1") >= 0);
+	}
+
+	[Fact]
+	public void InternetConnected_AnswersFromTheInterfaces()
+	{
+		bool expected = NetworkInterface.GetAllNetworkInterfaces().Any(n =>
+			n.NetworkInterfaceType != NetworkInterfaceType.Loopback
+			&& n.GetIPProperties().UnicastAddresses.Count > 0);
+		Assert.Equal(expected, new NetUtils().InternetConnected());
 	}
 }
