@@ -1622,12 +1622,12 @@ namespace GallaVio.Net
 			// check null
 			if (m_iConnection == 0)
 			{
-				// The flag is cleared before Disconnect, so Disconnect returns at once and no QUIT
-				// is sent on a failed login. The internet handle opened above stays in
-				// m_iInternet.
+				// The flag is cleared before Disconnect, so no QUIT is sent on a failed login;
+				// Disconnect still closes the internet handle opened above. The error is
+				// described after it, because Disconnect clears m_sLastError.
 				m_bConnected = false;
-				DescribeStatus(con.LastError);
 				Disconnect();
+				DescribeStatus(con.LastError);
 				throw new System.Exception(m_sLastError);
 			}
 			else
@@ -1653,8 +1653,8 @@ namespace GallaVio.Net
 		[Description("Re-opens a timed-out session.")]
 		public void Reconnect()
 		{
-			// if it was never connected throw an exception
-			if (!this.m_bConnected) 
+			// if it was never connected throw an exception; a dropped session keeps its handles
+			if (!this.m_bConnected && m_iConnection == 0) 
 			{
 				throw new System.Exception("Cannot reconnect when there was no connection");
 			}
@@ -1687,7 +1687,8 @@ namespace GallaVio.Net
 		[Description("Closes an open Ftp session.")]
 		public void Disconnect()
 		{
-			if(!m_bConnected)
+			// handles left by a dropped session or a failed connect are closed too
+			if(!m_bConnected && m_iInternet == 0)
 				return;
 
 			RaiseInternalMessage("Disconnecting");
@@ -2024,6 +2025,7 @@ namespace GallaVio.Net
 					{
 						// Error
 						bError = true; 
+						DescribeStatus(Marshal.GetLastWin32Error());
 						break;
 					}
 
@@ -2056,15 +2058,18 @@ namespace GallaVio.Net
 				{
 					try
 					{
-						InternetCloseHandle(iHandle);
 						// After a cancel or a read error, the message loop is pumped so that
-						// pending UI work can run before the completion event.
+						// pending UI work can run before the completion event or the error.
 						for(int i=1; i<10000; i++)Application.DoEvents();
 					}
 					catch
 					{
 					}
 				}
+
+				// a read error is reported, with no completion event
+				if (bError)
+					throw new System.Exception(m_sLastError);
 			}
 
 			DescribeStatus(Marshal.GetLastWin32Error());
@@ -2355,13 +2360,12 @@ namespace GallaVio.Net
 				HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
 				HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
 				Stream respStream = resp.GetResponseStream();
-				System.Text.Encoding enc = System.Text.Encoding.GetEncoding("utf-8");
 
-				// Open Streams
-				StreamReader reader = new  StreamReader(respStream, enc);
-				StreamWriter writer = new StreamWriter(destination, false, enc);
+				// Open Streams: bytes are copied as they come, so binary files stay intact
+				Stream reader = respStream;
+				FileStream writer = new FileStream(destination, FileMode.Create);
 
-				char[] buff = new char[m_iBytesBuff];
+				byte[] buff = new byte[m_iBytesBuff];
 
 				// Transfer loop
 				int iBytesRead = reader.Read(buff, 0, m_iBytesBuff);
@@ -2510,8 +2514,13 @@ namespace GallaVio.Net
 			{
 				bytesRead = localStream.Read(buff, 0, m_iBytesBuff);
 					
-				// Transfer the file
-				InternetWriteFile(iHandle, buff, bytesRead, ref bytesTransferred);
+				// Transfer the file; a failed write is reported, with no completion event
+				if (!InternetWriteFile(iHandle, buff, bytesRead, ref bytesTransferred))
+				{
+					DescribeStatus(Marshal.GetLastWin32Error());
+					InternetCloseHandle(iHandle);
+					throw new System.Exception(m_sLastError);
+				}
 					
 				// Tally bytes transferred
 				totalBytesTransferred += bytesTransferred;
@@ -2856,9 +2865,9 @@ namespace GallaVio.Net
 						{
 							// clean up
 							iLastError = Marshal.GetLastWin32Error();
+							// the handle is closed after the loop
 							if (iLastError == ERROR_NO_MORE_FILES)
 							{
-								InternetCloseHandle(iFirst);
 								break;
 							}
 							else
@@ -2976,7 +2985,7 @@ namespace GallaVio.Net
 					{
 						if(bMixed)
 						{
-							if(!(bMixed && finddata.FileAttributes == FILE_ATTRIBUTE_DIRECTORY))
+							if(!(bMixed && ((finddata.FileAttributes & FILE_ATTRIBUTE_DIRECTORY) == FILE_ATTRIBUTE_DIRECTORY)))
 							{
 								if ((finddata.FileAttributes & FILE_ATTRIBUTE_DIRECTORY) == FILE_ATTRIBUTE_DIRECTORY)
 								{
@@ -3666,7 +3675,7 @@ namespace GallaVio.Net
 				}
 				else if(m_sLastError.Length > 0)
 				{
-					if(m_sLastError.Substring(1, 3) == "421")
+					if(m_sLastError.Substring(0, 3) == "421")
 					{
 						if(ConnectionStateEventHandlerList != null)
 							ConnectionStateEventHandlerList(this, new ConnectionStateEventArgs(ConnectionStatus.ConnectionDropped));
@@ -3687,8 +3696,7 @@ namespace GallaVio.Net
 				m_sLastError = lastError.ToString() + " - " + m_sLastError;
 
 				// These codes mean the control connection is gone. The flag is cleared here so
-				// that a later Disconnect returns early instead of sending QUIT over the dead
-				// link.
+				// that a later Disconnect sends no QUIT over the dead link.
 				if(lastError == 12030 || lastError == 12031 || lastError == 12111 || lastError == 12163)
 				{
 					if(ConnectionStateEventHandlerList != null)

@@ -55,6 +55,8 @@ namespace GallaVio.Net
 		{
 			int size=0, poll_time=0;
 			Socket r=new Socket(AddressFamily.InterNetwork, SocketType.Raw, ProtocolType.Icmp);
+			// A receive waits at most the 1000 ms limit, so a host that never replies times out.
+			r.ReceiveTimeout=1000;
 
 			IPHostEntry hostEntry = Dns.GetHostByName(hostName);
 			IPEndPoint ep=new IPEndPoint(hostEntry.AddressList[0],0);
@@ -128,7 +130,14 @@ namespace GallaVio.Net
 			int elapsedTime=0;
 			while(!keepPinging)
 			{
-				size=r.ReceiveFrom(from_buffer,256,SocketFlags.None,ref tmpep_);
+				try
+				{
+					size=r.ReceiveFrom(from_buffer,256,SocketFlags.None,ref tmpep_);
+				}
+				catch(SocketException)
+				{
+					size=0;
+				}
 				if(size==-1)
 				{
 					poll_time=0;
@@ -141,10 +150,12 @@ namespace GallaVio.Net
 					break;
 				}
 				elapsedTime=System.Environment.TickCount-poll_time;
-				// The 1000 ms limit is checked only after a receive that returned zero bytes.
+				// The 1000 ms limit is checked only after a receive that returned zero bytes or
+				// timed out.
 				if(elapsedTime>1000) // Timeout
 				{
 					poll_time = 0;
+					r.Close();
 					throw new Exception("Host timed out");
 				}
 			}
@@ -516,6 +527,7 @@ namespace GallaVio.Net
 				stream.Close();
 				stream = null;
 			}
+			request.ftp.Disconnect();
 		}
 
 		/// <summary>

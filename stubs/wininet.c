@@ -602,8 +602,10 @@ int InternetReadFile(int h, char *buffer, int size, int *read)
 	handle *f = get(h, FILE_HANDLE);
 	if(f == 0)
 		return fail(ERROR_INVALID_HANDLE);
+	errno = 0;
 	*read = read_all(f->data, buffer, size);
-	return ok(1);
+	/* a failed recv, when the data connection broke, leaves errno set */
+	return errno == 0 ? ok(1) : fail(ERROR_FTP_DROPPED);
 }
 
 int InternetWriteFile(int h, const char *buffer, int size, int *written)

@@ -110,6 +110,23 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 		Assert.False(File.Exists(Path.Combine(remote, "cancelled.bin")));
 	}
 
+	[Fact]
+	public void Transfers_DataConnectionReset_Throw()
+	{
+		using(ResettingFtpServer resetting = new ResettingFtpServer())
+		using(Ftp other = new Ftp())
+		{
+			other.TransferComplete += (s, args) => events.Add("complete");
+			other.Connect("127.0.0.1", "u", "p", resetting.Port, true);
+			Exception e = Assert.Throws<Exception>(() => other.GetFile("x.bin", new MemoryStream()));
+			Assert.Equal("12111 - The connection with the server has been dropped.", e.Message);
+			other.Connect();
+			e = Assert.Throws<Exception>(() => other.PutFile(new MemoryStream(data), "x.bin"));
+			Assert.Equal("12111 - The connection with the server has been dropped.", e.Message);
+			Assert.Empty(events);
+		}
+	}
+
 	static string Names(ArrayList list)
 	{
 		return string.Join(",", list.Cast<Ftp.ListItem>().OrderBy(i => i.Name).Select(i => i.Name));
@@ -169,9 +186,8 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 	[Fact]
 	public void WebRequest_DownloadsAndUploads()
 	{
-		// FtpWebRequest leaves its sessions to Ftp's finalizer, and pyftpdlib 1.5.7 can lose
-		// another session's socket when an active-mode session closes late: so these sessions
-		// get a server of their own, stopped at the end.
+		// pyftpdlib 1.5.7 can lose another session's socket when an active-mode session closes
+		// late: so these sessions get a server of their own, stopped at the end.
 		using(FtpServer own = new FtpServer())
 		{
 			File.WriteAllBytes(Path.Combine(own.Root, "big.bin"), data);

@@ -112,13 +112,14 @@ public class LocalTests
 	{
 		using(HttpServer http = new HttpServer())
 		{
-			File.WriteAllText(Path.Combine(http.Root, "page.txt"), "some text to download");
+			byte[] page = Temp.Bytes(21);
+			File.WriteAllBytes(Path.Combine(http.Root, "page.txt"), page);
 			long progress = 0;
 			bool complete = false;
 			ftp.TransferProgress += (s, e) => progress = e.TransferredBytes;
 			ftp.TransferComplete += (s, e) => complete = true;
 			ftp.GetFileHttp("http://127.0.0.1:" + http.Port + "/page.txt", dir);
-			Assert.Equal("some text to download", File.ReadAllText(Path.Combine(dir, "page.txt")));
+			Assert.Equal(page, File.ReadAllBytes(Path.Combine(dir, "page.txt")));
 			Assert.Equal(21, progress);
 			Assert.True(complete);
 			ftp.TransferProgress += (s, e) => e.Cancel = true;

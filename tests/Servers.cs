@@ -77,3 +77,61 @@ public static class Temp
 		return data;
 	}
 }
+
+/// <summary>
+/// An FTP server on 127.0.0.1 that logs anyone in, lists nothing and resets the data
+/// connection of every RETR (after 5000 bytes) and STOR, then answers 426.
+/// </summary>
+public class ResettingFtpServer : IDisposable
+{
+	readonly TcpListener control = new TcpListener(IPAddress.Loopback, 0), data = new TcpListener(IPAddress.Loopback, 0);
+	public int Port { get { return ((IPEndPoint)control.LocalEndpoint).Port; } }
+
+	public ResettingFtpServer()
+	{
+		control.Start();
+		data.Start();
+		Background(() => { while(true) { TcpClient client = control.AcceptTcpClient(); Background(() => Serve(client)); } });
+	}
+
+	static void Background(ThreadStart start)
+	{
+		new Thread(() => { try { start(); } catch(Exception) {} }) { IsBackground = true }.Start();
+	}
+
+	void Serve(TcpClient client)
+	{
+		using(client)
+		{
+			StreamReader reader = new StreamReader(client.GetStream());
+			StreamWriter writer = new StreamWriter(client.GetStream());
+			writer.AutoFlush = true;
+			writer.Write("220 ready\r\n");
+			for(string line; (line = reader.ReadLine()) != null; )
+			{
+				string verb = line.Split(' ')[0];
+				int port = ((IPEndPoint)data.LocalEndpoint).Port;
+				if(verb == "PASV")
+					writer.Write("227 Entering Passive Mode (127,0,0,1," + port / 256 + "," + port % 256 + ")\r\n");
+				else if(verb == "LIST" || verb == "RETR" || verb == "STOR")
+				{
+					Socket s = data.AcceptSocket();
+					if(verb == "RETR")
+						s.Send(new byte[5000]);
+					if(verb != "LIST")
+						s.LingerState = new LingerOption(true, 0);
+					s.Close();
+					writer.Write("150 opening\r\n" + (verb == "LIST" ? "226 done" : "426 transfer aborted") + "\r\n");
+				}
+				else
+					writer.Write((verb == "USER" ? "331 password" : verb == "PASS" ? "230 in" : verb == "PWD" ? "257 \"/\"" : "200 ok") + "\r\n");
+			}
+		}
+	}
+
+	public void Dispose()
+	{
+		control.Stop();
+		data.Stop();
+	}
+}
