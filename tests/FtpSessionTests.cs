@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using GallaVio.Net;
 using Xunit;
 
@@ -97,31 +96,15 @@ public class FtpSessionTests : IClassFixture<FtpServer>, IDisposable
 	[Fact]
 	public void ServerClosingTheSession_RaisesConnectionDropped()
 	{
-		TcpListener fake = new TcpListener(IPAddress.Loopback, 0);
-		fake.Start();
-		new Thread(() =>
-		{
-			using(TcpClient client = fake.AcceptTcpClient())
-			{
-				StreamReader reader = new StreamReader(client.GetStream());
-				StreamWriter writer = new StreamWriter(client.GetStream());
-				writer.AutoFlush = true;
-				writer.Write("220 ready\r\n");
-				foreach(string reply in new[] { "331 password", "230 in", "257 \"/\"", "421 closing" })
-				{
-					reader.ReadLine();
-					writer.Write(reply + "\r\n");
-				}
-			}
-		}).Start();
+		BrokenFtpServer fake = new BrokenFtpServer();
 		Ftp ftp = new Ftp();
 		ftp.ConnectionState += (s, e) => states.Add(e.State);
-		ftp.Connect("127.0.0.1", "u", "p", ((IPEndPoint)fake.LocalEndpoint).Port);
+		ftp.Connect("127.0.0.1", "u", "p", fake.Port);
 		Exception error = Assert.Throws<Exception>(() => ftp.MkDir("x"));
 		Assert.Equal("12111 - The connection with the server has been dropped.", error.Message);
 		Assert.False(ftp.IsConnected);
 		Assert.Equal(Ftp.ConnectionStatus.ConnectionDropped, states.Last());
-		fake.Stop();
+		fake.Dispose();
 	}
 
 	[Fact]

@@ -113,11 +113,11 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 	[Fact]
 	public void Transfers_DataConnectionReset_Throw()
 	{
-		using(ResettingFtpServer resetting = new ResettingFtpServer())
+		using(BrokenFtpServer broken = new BrokenFtpServer())
 		using(Ftp other = new Ftp())
 		{
 			other.TransferComplete += (s, args) => events.Add("complete");
-			other.Connect("127.0.0.1", "u", "p", resetting.Port, true);
+			other.Connect("127.0.0.1", "u", "p", broken.Port, true);
 			Exception e = Assert.Throws<Exception>(() => other.GetFile("x.bin", new MemoryStream()));
 			Assert.Equal("12111 - The connection with the server has been dropped.", e.Message);
 			other.Connect();

@@ -79,15 +79,16 @@ public static class Temp
 }
 
 /// <summary>
-/// An FTP server on 127.0.0.1 that logs anyone in, lists nothing and resets the data
-/// connection of every RETR (after 5000 bytes) and STOR, then answers 426.
+/// An FTP server on 127.0.0.1 that logs anyone in, lists nothing, resets the data
+/// connection of every RETR (after 5000 bytes) and STOR, then answers 426, and answers MKD
+/// with "421 closing".
 /// </summary>
-public class ResettingFtpServer : IDisposable
+public class BrokenFtpServer : IDisposable
 {
 	readonly TcpListener control = new TcpListener(IPAddress.Loopback, 0), data = new TcpListener(IPAddress.Loopback, 0);
 	public int Port { get { return ((IPEndPoint)control.LocalEndpoint).Port; } }
 
-	public ResettingFtpServer()
+	public BrokenFtpServer()
 	{
 		control.Start();
 		data.Start();
@@ -124,7 +125,7 @@ public class ResettingFtpServer : IDisposable
 					writer.Write("150 opening\r\n" + (verb == "LIST" ? "226 done" : "426 transfer aborted") + "\r\n");
 				}
 				else
-					writer.Write((verb == "USER" ? "331 password" : verb == "PASS" ? "230 in" : verb == "PWD" ? "257 \"/\"" : "200 ok") + "\r\n");
+					writer.Write((verb == "USER" ? "331 password" : verb == "PASS" ? "230 in" : verb == "PWD" ? "257 \"/\"" : verb == "MKD" ? "421 closing" : "200 ok") + "\r\n");
 			}
 		}
 	}
