@@ -2359,10 +2359,9 @@ namespace GallaVio.Net
 				// prepare cxn
 				HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
 				HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-				Stream respStream = resp.GetResponseStream();
 
 				// Open Streams: bytes are copied as they come, so binary files stay intact
-				Stream reader = respStream;
+				Stream reader = resp.GetResponseStream();
 				FileStream writer = new FileStream(destination, FileMode.Create);
 
 				byte[] buff = new byte[m_iBytesBuff];
@@ -2813,7 +2812,7 @@ namespace GallaVio.Net
 			// default list item
 			ArrayList list = new ArrayList();
 
-			// index counter
+			// find handle
 			int iFirst;
 			WIN32_FIND_DATA finddata;
 			bool bMixed = false;
@@ -3359,7 +3358,7 @@ namespace GallaVio.Net
 			// The two 32-bit halves are combined as high * 2^32 + low. For example, high = 1 and
 			// low = 16 give 4294967312 bytes.
 			size = (data.FileSizeHigh * (MAXDWORD + 1));
-			return size + (long)data.FileSizeLow;
+			return size + data.FileSizeLow;
 		}
 
 		/// <summary>
@@ -3392,8 +3391,7 @@ namespace GallaVio.Net
 				return new DateTime(0);
 
 			// return date
-			DateTime date = new DateTime(systime.Year,systime.Month,systime.Day, systime.Hour, systime.Minute, systime.Second);
-			return date;
+			return new DateTime(systime.Year,systime.Month,systime.Day, systime.Hour, systime.Minute, systime.Second);
 		}
 
 		/// <summary>
@@ -3411,7 +3409,7 @@ namespace GallaVio.Net
 			// text reply through InternetGetLastResponseInfoA and raise it as ServerResponse
 			// events. Only the connection-drop cases return true.
 			if(lastError == 0)
-				lastError = (int)12003;
+				lastError = 12003;
 
             // convert constants into friendly messages
 			// resource: http://msdn.microsoft.com/library/default.aspx?url=/library/en-us/wininet/wininet/appendix_a.asp
@@ -3439,19 +3437,19 @@ namespace GallaVio.Net
 					// function can retrieve the error text.
 					const int MAXLEN = 4096;
 					// allocate buffer for FTP error and GetLastError output message
-					StringBuilder m_sbSErr = new StringBuilder(MAXLEN);
-					int flags;		// receives the length of the message in the buffer
+					StringBuilder sbErr = new StringBuilder(MAXLEN);
+					int iBuffLength;		// receives the length of the message in the buffer
 					int ierr;
-					flags = MAXLEN;
+					iBuffLength = MAXLEN;
 					ierr = Marshal.GetLastWin32Error();
 					// get and output Ftp error
-					InternetGetLastResponseInfoA(ref ierr, m_sbSErr, ref flags);
+					InternetGetLastResponseInfoA(ref ierr, sbErr, ref iBuffLength);
 
 					// response received, show it
-					if (m_sbSErr.Length > 4)
+					if (sbErr.Length > 4)
 					{
 						// FTP error exists
-						m_sLastError = m_sbSErr.ToString();
+						m_sLastError = sbErr.ToString();
 					}
 					else
 					{
