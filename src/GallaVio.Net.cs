@@ -60,16 +60,16 @@ namespace GallaVio.Net
 
 			IPHostEntry hostEntry = Dns.GetHostByName(hostName);
 			IPEndPoint ep=new IPEndPoint(hostEntry.AddressList[0],0);
-			EndPoint tmpep=(EndPoint)ep;
-			IPHostEntry hostEntry2 = Dns.GetHostByName(Dns.GetHostName());
-			IPEndPoint ep_=new IPEndPoint(hostEntry2.AddressList[0],0);
-			EndPoint tmpep_=(EndPoint)ep_;
+			EndPoint tmpep=ep;
+			IPHostEntry localHostEntry = Dns.GetHostByName(Dns.GetHostName());
+			IPEndPoint localEp=new IPEndPoint(localHostEntry.AddressList[0],0);
+			EndPoint fromEp=localEp;
 			int packetsize=0;
 
 			IcmpPacket packet = new IcmpPacket();
 
-			// Type 8 with code 0 is an ICMP echo request.
-			packet.Type=8;
+			// ICMP_ECHO with code 0 is an echo request.
+			packet.Type=ICMP_ECHO;
 			packet.SubCode=0;
 			packet.CheckSum=UInt16.Parse("0");
 			packet.Identifier=UInt16.Parse("45");
@@ -95,7 +95,7 @@ namespace GallaVio.Net
 			// header with an empty checksum field. With 32 data bytes, 40 bytes give
 			// Math.Ceiling(40 / 2) = 20 sixteen-bit words.
 			Double double_length = Convert.ToDouble(ret);
-			Double dtemp = Math.Ceiling(double_length/(Double)2);
+			Double dtemp = Math.Ceiling(double_length/2);
 			int cksum_buffer_length = Convert.ToInt32(dtemp);
 			UInt16[] cksum_buffer = new UInt16[cksum_buffer_length];
 
@@ -120,25 +120,25 @@ namespace GallaVio.Net
 				throw new Exception("Could not make icmp packet");
 
 			poll_time=System.Environment.TickCount;
-			if((size=r.SendTo(sendbuf, packetsize, SocketFlags.None, tmpep))==-1)
+			if((size=r.SendTo(sendbuf, packetsize, SocketFlags.None, tmpep))==SOCKET_ERROR)
 				throw new Exception("Could not send icmp packet");
 
 			Byte[] from_buffer=new Byte[256];
 
 			size=0;
-			bool keepPinging=false;
+			bool replied=false;
 			int elapsedTime=0;
-			while(!keepPinging)
+			while(!replied)
 			{
 				try
 				{
-					size=r.ReceiveFrom(from_buffer,256,SocketFlags.None,ref tmpep_);
+					size=r.ReceiveFrom(from_buffer,256,SocketFlags.None,ref fromEp);
 				}
 				catch(SocketException)
 				{
 					size=0;
 				}
-				if(size==-1)
+				if(size==SOCKET_ERROR)
 				{
 					poll_time=0;
 					throw new Exception("Host not responding");
@@ -146,7 +146,7 @@ namespace GallaVio.Net
 				if(size>0)
 				{
 					poll_time=System.Environment.TickCount - poll_time;
-					keepPinging=true;
+					replied=true;
 					break;
 				}
 				elapsedTime=System.Environment.TickCount-poll_time;
@@ -179,15 +179,14 @@ namespace GallaVio.Net
 		/// </summary>
 		private static int SerialiseForPing(IcmpPacket packet,Byte[] Buffer,int PacketSize, int PingData)
 		{
-			int rd_count = 0;
 			int tmp_count = 0;
 
 			Byte[] b_type = new Byte[1];
 				
-			b_type[0] = (packet.Type);
+			b_type[0] = packet.Type;
 
 			Byte[] b_code = new Byte[1];
-			b_code[0] = (packet.SubCode);
+			b_code[0] = packet.SubCode;
 			Byte[] b_cksum = BitConverter.GetBytes(packet.CheckSum);
 			Byte[] b_id = BitConverter.GetBytes(packet.Identifier);
 			Byte[] b_seq = BitConverter.GetBytes(packet.SequenceNumber);
@@ -208,8 +207,7 @@ namespace GallaVio.Net
 			if(tmp_count != PacketSize)
 				return -1;
 
-			rd_count = tmp_count;
-			return rd_count;
+			return tmp_count;
 		}
 
 		/// <summary>
@@ -425,15 +423,15 @@ namespace GallaVio.Net
 			// fall back to anonymous defaults only when Credentials is set.
 			if(credentials != null) 
 			{
-				NetworkCredential cache_request = credentials.GetCredential(uri, "Basic");
-				if(cache_request == null) 
-					cache_request = credentials.GetCredential(uri, "");
-				if(cache_request == null) 
-					cache_request = credentials.GetCredential(uri, null);
-				if(cache_request != null) 
+				NetworkCredential credential = credentials.GetCredential(uri, "Basic");
+				if(credential == null) 
+					credential = credentials.GetCredential(uri, "");
+				if(credential == null) 
+					credential = credentials.GetCredential(uri, null);
+				if(credential != null) 
 				{
-					ftp.Username = cache_request.UserName;
-					ftp.Password = cache_request.Password;
+					ftp.Username = credential.UserName;
+					ftp.Password = credential.Password;
 				}
 				if(ftp.Username == null || ftp.Username == "") 
 					ftp.Username = "anonymous";
