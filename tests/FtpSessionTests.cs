@@ -96,15 +96,16 @@ public class FtpSessionTests : IClassFixture<FtpServer>, IDisposable
 	[Fact]
 	public void ServerClosingTheSession_RaisesConnectionDropped()
 	{
-		BrokenFtpServer fake = new BrokenFtpServer();
-		Ftp ftp = new Ftp();
-		ftp.ConnectionState += (s, e) => states.Add(e.State);
-		ftp.Connect("127.0.0.1", "u", "p", fake.Port);
-		Exception error = Assert.Throws<Exception>(() => ftp.MkDir("x"));
-		Assert.Equal("12111 - The connection with the server has been dropped.", error.Message);
-		Assert.False(ftp.IsConnected);
-		Assert.Equal(Ftp.ConnectionStatus.ConnectionDropped, states.Last());
-		fake.Dispose();
+		using(BrokenFtpServer fake = new BrokenFtpServer())
+		using(Ftp ftp = new Ftp())
+		{
+			ftp.ConnectionState += (s, e) => states.Add(e.State);
+			ftp.Connect("127.0.0.1", "u", "p", fake.Port);
+			Exception error = Assert.Throws<Exception>(() => ftp.MkDir("x"));
+			Assert.Equal("12111 - The connection with the server has been dropped.", error.Message);
+			Assert.False(ftp.IsConnected);
+			Assert.Equal(Ftp.ConnectionStatus.ConnectionDropped, states.Last());
+		}
 	}
 
 	[Fact]

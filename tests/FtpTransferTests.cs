@@ -207,7 +207,6 @@ public class FtpTransferTests : IClassFixture<FtpServer>, IDisposable
 				upload.Write(data, 0, data.Length);
 			request.GetResponse().Close();
 			Assert.Equal(data, File.ReadAllBytes(Path.Combine(own.Root, "web.bin")));
-			GC.KeepAlive(download);
 		}
 	}
 }
